@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 using EvraNex.CrashReporting;
+using Monitor.Models.Constants;
 namespace Monitor;
 
 /// <summary>
@@ -90,6 +91,44 @@ internal sealed class CrashQueue
         DurableFile.MoveDirectory(staging, Path.Combine(Pending, report.ReportId), log);
         log("Report durably queued: " + report.ReportId);
         EnforceLimits();
+    }
+
+    /// <summary>
+    /// One upload pass over the queue under the queue lock; when another helper holds it, the
+    /// pass is a TransientFailure. Only reports for the credential's service whose owner is unset
+    /// or the credential's user are sent; the others stay queued. An uploaded report leaves the
+    /// queue. A rejected credential defers the rest, and any other failure keeps the queue.
+    /// </summary>
+    internal async Task<ReplayOutcome> ReplayAsync(CrashCredential credential, HttpClient client, CancellationToken token)
+    {
+        using var gate = TryAcquire();
+        if (gate is null) return ReplayOutcome.TransientFailure;
+        foreach (string directory in ReportDirectories().ToList())
+        {
+            QueuedReport report;
+            try { report = ReadMetadata(directory); }
+            catch (Exception ex) when (ex is IOException or JsonException) { log("Queue metadata unreadable; report skipped: " + ex.GetType().Name); continue; }
+            if (!SameService(report.ApiBaseUrl ?? "", credential.ApiBaseUrl) || (report.OwnerUserId is not null && report.OwnerUserId != credential.UserId)) continue;
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(credential.ApiBaseUrl), "crash-reports"));
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credential.Token);
+            var metadata = new ByteArrayContent(File.ReadAllBytes(Path.Combine(directory, "metadata.json")));
+            metadata.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+            var zip = new ByteArrayContent(File.ReadAllBytes(Path.Combine(directory, "report.zip")));
+            zip.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+            request.Content = new MultipartFormDataContent { { metadata, "metadata", "metadata.json" }, { zip, "report", "report.zip" } };
+            int status;
+            try { using var response = await client.SendAsync(request, token); status = (int)response.StatusCode; }
+            catch (HttpRequestException ex) { log("Upload failed; queue retained: " + ex.GetType().Name); return ReplayOutcome.TransientFailure; }
+            if (status == ServiceConstant.SuccessCode)
+            {
+                DurableFile.DeleteDirectory(directory, log);
+                log("Report uploaded: " + report.ReportId);
+            }
+            else if (status is ServiceConstant.AuthenticationFailed or ServiceConstant.NotPermissions)
+            { log("Upload refused for this credential (" + status + "); deferred until it changes."); return ReplayOutcome.Deferred; }
+            else { log("Upload failed (" + status + "); queue retained."); return ReplayOutcome.TransientFailure; }
+        }
+        return ReplayOutcome.Completed;
     }
 
     internal static HttpClient CreateHttpClient()

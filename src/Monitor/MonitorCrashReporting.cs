@@ -29,6 +29,23 @@ internal static partial class DurableFile
     internal static void DeleteDirectory(string path, Action<string> log) => RetrySharingConflict(() =>
     { if (Directory.Exists(path)) Directory.Delete(path, true); }, log);
 
+    /// <summary>
+    /// Runs the folder operation; while another process holds a file open it waits 100 ms and
+    /// tries again, up to 20 tries in all, logging each retry. The last failure is thrown.
+    /// </summary>
+    internal static void RetrySharingConflict(Action operation, Action<string> log)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { operation(); return; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && attempt < 20)
+            {
+                log("Folder operation blocked by another process; retrying: " + ex.GetType().Name);
+                Thread.Sleep(100);
+            }
+        }
+    }
+
     internal static void WriteJson<T>(string path, T value)
     {
         // A unique temporary name lets concurrent writers never collide; the move then replaces

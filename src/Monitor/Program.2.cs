@@ -29,7 +29,8 @@ internal sealed class WindowsLauncher(string root, string monitorDirectory,
 
     internal static Task RunAsync(string[] args) => new WindowsLauncher(
         CrashCredentialStore.RootPath, AppContext.BaseDirectory,
-        CrashCredentialStore.Read, CrashCredentialStore.GetDeviceId).RunCoreAsync(args);
+        CrashCredentialStore.Read, CrashCredentialStore.GetDeviceId,
+        expectedOrigin: Environment.GetEnvironmentVariable("EVRANEX_CRASH_SERVICE_URL")).RunCoreAsync(args);
 
     internal async Task RunCoreAsync(string[] args)
     {
