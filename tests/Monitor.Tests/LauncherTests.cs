@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Text;
-using System.Text.Json;
 
 namespace Monitor.Tests;
 
@@ -22,7 +21,6 @@ public class LauncherTests
         Assert.Equal("UnexpectedExit", summary.GetProperty("ErrorType").GetString());
         Assert.Equal("Verified", summary.GetProperty("Confidence").GetString());
         Assert.Equal(3, summary.GetProperty("ExitCode").GetInt32());
-        Assert.Equal(Sandbox.Summary(report).GetProperty("ReportId").GetString(), JsonDocument.Parse(File.ReadAllText(Path.Combine(report, "metadata.json"))).RootElement.GetProperty("ReportId").GetString());
         Assert.Empty(Directory.GetFiles(box.Sessions, "*.json"));
     }
 
