@@ -73,7 +73,7 @@ namespace Monitor
                     }
                 }
             }
-            catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException or JsonException)
             {
                 WriteDiagnostic(logPath, "Monitor credential channel unavailable: " + ex.GetType().Name + ".");
             }
