@@ -1,12 +1,8 @@
 using System.Diagnostics;
-using System.Data;
 using System.IO.Compression;
 using System.Globalization;
 using System.ComponentModel;
-using System.Security.Cryptography;
 using System.IO.Pipes;
-using System.Net;
-using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Xml.Linq;
 using Monitor.Models;
