@@ -192,29 +192,29 @@ internal sealed class WindowsLauncher(string root, string monitorDirectory,
         // A report folder already present in Pending means this session was captured before; only
         // its files are removed.
         if (Directory.Exists(Path.Combine(Root, "Pending", session.ReportId))) { DeleteSession(session); return; }
-        (string? System, string? Runtime, bool Requested) events = default;
+        (string? ApplicationError, string? RuntimeEvent, bool RuntimeCorrelated) events = default;
         // Event lookup is skipped for recovered sessions, whose exit time is unknown.
-        if (collectWindowsEvents && session.ProcessId is { } process && session.Phase != "Recovered")
-            events = await Program.FindWindowsCrashEventsAsync(new MonitorParameterInfo { ProcessId = process, ProcessPath = session.ProcessPath }, session.CreatedAt.UtcDateTime, DateTime.UtcNow);
-        var log = new Dictionary<string, string>();
+        if (collectWindowsEvents && session.ProcessId is { } processId && session.Phase != "Recovered")
+            events = await Program.FindWindowsCrashEventsAsync(new MonitorParameterInfo { ProcessId = processId, ProcessPath = session.ProcessPath }, session.CreatedAt.UtcDateTime, DateTime.UtcNow);
+        var entries = new Dictionary<string, string>();
         var processCrash = Marker(session, ".crash.txt");
         // Keeps only the last 2 MiB; event XML is cut to its first 1 MiB.
-        if (File.Exists(processCrash)) log["ProcessCrashReport.txt"] = ReadTail(processCrash, 2 * 1024 * 1024);
-        if (events.System is not null) log["WindowsApplicationError.xml"] = events.System[..Math.Min(events.System.Length, 1024 * 1024)];
-        if (events.Runtime is not null) log["WindowsRuntime.xml"] = events.Runtime[..Math.Min(events.Runtime.Length, 1024 * 1024)];
-        var eventIssue = events.System is not null || events.Runtime is not null || events.Requested;
-        log["Summary.json"] = JsonSerializer.Serialize(new
+        if (File.Exists(processCrash)) entries["ProcessCrashReport.txt"] = ReadTail(processCrash, 2 * 1024 * 1024);
+        if (events.ApplicationError is not null) entries["WindowsApplicationError.xml"] = events.ApplicationError[..Math.Min(events.ApplicationError.Length, 1024 * 1024)];
+        if (events.RuntimeEvent is not null) entries["WindowsRuntime.xml"] = events.RuntimeEvent[..Math.Min(events.RuntimeEvent.Length, 1024 * 1024)];
+        var eventIssue = events.ApplicationError is not null || events.RuntimeEvent is not null || events.RuntimeCorrelated;
+        entries["Summary.json"] = JsonSerializer.Serialize(new
         {
             session.SessionId, session.ReportId, session.ProcessId, session.CreatedAt, session.ProcessStartedAt, session.ExitCode,
-            session.Version, ErrorType = type, Confidence = log.ContainsKey("ProcessCrashReport.txt") || eventIssue ? "Verified" : "Unverified",
+            session.Version, ErrorType = type, Confidence = entries.ContainsKey("ProcessCrashReport.txt") || eventIssue ? "Verified" : "Unverified",
             Ready = File.Exists(Marker(session, ".ready")), Detail = detail
         });
-        if (File.Exists(Path.Combine(Root, "Monitor.log"))) log["Monitor.log"] = ReadTail(Path.Combine(Root, "Monitor.log"), 256 * 1024);
+        if (File.Exists(Path.Combine(Root, "Monitor.log"))) entries["Monitor.log"] = ReadTail(Path.Combine(Root, "Monitor.log"), 256 * 1024);
         var credential = ReadCredential();
         // Owner falls back to the current credential when the session started signed out;
         // CapturedUnauthenticated is true only if neither existed.
         queue.Capture(new QueuedReport { ReportId = session.ReportId, OwnerUserId = session.OwnerUserId ?? credential?.UserId, ApiBaseUrl = session.ApiBaseUrl ?? expectedOrigin,
-            DeviceId = session.DeviceId, CapturedUnauthenticated = session.OwnerUserId is null && credential is null, ErrorType = type, Version = session.Version, CapturedAt = session.CreatedAt }, log, credential?.Token);
+            DeviceId = session.DeviceId, CapturedUnauthenticated = session.OwnerUserId is null && credential is null, ErrorType = type, Version = session.Version, CapturedAt = session.CreatedAt }, entries, credential?.Token);
         // Session files are removed only after Capture returns, so a failure leaves them for
         // recovery.
         DeleteSession(session);
